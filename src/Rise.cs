@@ -350,7 +350,7 @@ namespace Rise
                     return Snapshot(LicenseStatus.StorageError, now);
                 }
             }
-            return Snapshot(licensed ? LicenseStatus.Activated : expired ? LicenseStatus.Expired : LicenseStatus.Active, now);
+            return Snapshot(licensed ? LicenseStatus.Activated : expired ? LicenseStatus.Expired : LicenseStatus.Trial, now);
         }
         public bool TryActivate(string code, out string error)
         {
