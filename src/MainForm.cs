@@ -297,6 +297,7 @@ internal sealed class MainForm : Form {
   menu.Items.Add(L10n.Item("moreSettings",delegate{
    Diagnostics.Write("tray-more-settings");Reveal();ShowAdvancedSettings(true);}));
   menu.Items.Add(L10n.Item("breakNow",delegate{BeginBreak();}));
+  menu.Items.Add(L10n.Item("preview",delegate{PreviewReminder();}));
   ToolStripMenuItem meetingMenuItem=L10n.Item("meeting",null);
   meetingMenuItem.DropDownItems.Add(L10n.Item("pause30",delegate{Meeting(30);}));
   meetingMenuItem.DropDownItems.Add(L10n.Item("pause60",delegate{Meeting(60);}));
