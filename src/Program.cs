@@ -30,7 +30,15 @@ namespace Rise
                 }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new MainForm(Array.IndexOf(args, "--background") >= 0));
+                var form = new MainForm(Array.IndexOf(args, "--background") >= 0);
+                // Mono's message loop spins without running timers while its main form stays
+                // hidden, as it does on a background start, so the loop runs on a context that
+                // ends when the form closes.
+                var context = new ApplicationContext();
+                form.FormClosed += delegate { context.ExitThread(); };
+                form.Show();
+                Application.Run(context);
+                mutex.ReleaseMutex();
             }
         }
     }
