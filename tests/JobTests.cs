@@ -23,18 +23,35 @@ namespace Rise.Tests
         }
 
         [Fact]
-        public void BackgroundStartHidesWindowAndToggleWritesRunValue()
+        public void BackgroundStartTicksWithoutWindowAndToggleWritesRunValue()
         {
-            MainForm form = Start(true);
-            Assert.False(form.Visible);
-            Assert.True(Field<FloatingTimerForm>(form, "widget").Visible);
-            TrayItem(form, "open").PerformClick();
-            Field<CheckBox>(form, "startup").Checked = true;
-            Field<Button>(form, "saveButton").PerformClick();
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                Assert.Equal("\"" + Application.ExecutablePath + "\" --background", key.GetValue(AppIdentity.StartupName));
-            Field<CheckBox>(form, "startup").Checked = false;
-            Field<Button>(form, "saveButton").PerformClick();
+            string log = null, runValue = null;
+            bool hidden = false;
+            var user = new System.Threading.Thread(() =>
+            {
+                System.Threading.Thread.Sleep(2000);
+                FloatingTimerForm widget = Application.OpenForms.OfType<FloatingTimerForm>().Single();
+                widget.Invoke(new Action(() =>
+                {
+                    hidden = widget.Visible && !Application.OpenForms.OfType<MainForm>().Any();
+                    log = File.ReadAllText(Data("diagnostics.log"));
+                    Item(widget.ContextMenuStrip.Items, "open").PerformClick();
+                    MainForm form = Application.OpenForms.OfType<MainForm>().Single();
+                    Field<CheckBox>(form, "startup").Checked = true;
+                    Field<Button>(form, "saveButton").PerformClick();
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                        runValue = (string)key.GetValue(AppIdentity.StartupName);
+                    Field<CheckBox>(form, "startup").Checked = false;
+                    Field<Button>(form, "saveButton").PerformClick();
+                    TrayItem(form, "exit").PerformClick();
+                }));
+            }) { IsBackground = true };
+            user.Start();
+            typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--background" } });
+            Assert.True(hidden);
+            Assert.Contains(" startup-background", log);
+            Assert.Matches(" heartbeat mode=Work remaining=1(500|499) locked=False main=False widget=True", log);
+            Assert.Equal("\"" + Application.ExecutablePath + "\" --background", runValue);
             Assert.False(Startup.Enabled);
         }
 
@@ -61,11 +78,12 @@ namespace Rise.Tests
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 user = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(System.Security.Principal.WindowsIdentity.GetCurrent().Name))).Replace("-", "").ToLowerInvariant();
             bool created;
-            using (new System.Threading.Mutex(true, AppIdentity.MutexPrefix + user, out created))
+            using (var mutex = new System.Threading.Mutex(true, AppIdentity.MutexPrefix + user, out created))
             {
                 var second = new System.Threading.Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
                 second.Start();
                 Assert.True(second.Join(10000));
+                mutex.ReleaseMutex();
             }
             MainForm first = Start(true);
             Call(first, "WndProc", Message.Create(first.Handle, Native.ShowMessage, IntPtr.Zero, IntPtr.Zero));
@@ -210,6 +228,7 @@ namespace Rise.Tests
             Assert.False(Field<Panel>(form, "advancedSettings").Visible);
             Field<Button>(form, "saveButton").PerformClick();
             Assert.StartsWith("休息时长: ", Text(form, "saveStatus"));
+            Assert.True(Field<TextBox>(Field<MinuteInput>(form, "rest"), "editor").Focused);
             Assert.Equal(3, Settings.Load().BreakMinutes);
         }
 
@@ -257,10 +276,13 @@ namespace Rise.Tests
         public void ClosingOnlyHidesAndQuitEnds()
         {
             MainForm form = Start();
+            var tray = Field<NotifyIcon>(form, "tray");
+            Assert.Equal(new object[] { "open", "moreSettings", "breakNow", "preview", "meeting", "endMeeting", "showWidget", null, "exit" },
+                tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(item => item.Tag));
             form.Close();
             Assert.False(form.Visible);
             Assert.False(form.IsDisposed);
-            TrayItem(form, "open").PerformClick();
+            Call(tray, "OnDoubleClick", EventArgs.Empty);
             Assert.True(form.Visible);
             TrayItem(form, "exit").PerformClick();
             Assert.True(form.IsDisposed);
