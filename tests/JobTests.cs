@@ -37,13 +37,16 @@ namespace Rise.Tests
                     log = File.ReadAllText(Data("diagnostics.log"));
                     Item(widget.ContextMenuStrip.Items, "open").PerformClick();
                     MainForm form = Application.OpenForms.OfType<MainForm>().Single();
-                    Field<CheckBox>(form, "startup").Checked = true;
-                    Field<Button>(form, "saveButton").PerformClick();
-                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                        runValue = (string)key.GetValue(AppIdentity.StartupName);
-                    Field<CheckBox>(form, "startup").Checked = false;
-                    Field<Button>(form, "saveButton").PerformClick();
-                    TrayItem(form, "exit").PerformClick();
+                    try
+                    {
+                        Field<CheckBox>(form, "startup").Checked = true;
+                        Field<Button>(form, "saveButton").PerformClick();
+                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                            runValue = (string)key.GetValue(AppIdentity.StartupName);
+                        Field<CheckBox>(form, "startup").Checked = false;
+                        Field<Button>(form, "saveButton").PerformClick();
+                    }
+                    finally { TrayItem(form, "exit").PerformClick(); }
                 }));
             }) { IsBackground = true };
             user.Start();
