@@ -44,7 +44,7 @@ int PostMessageW(void *window, unsigned message, uintptr_t wParam, intptr_t lPar
     return 1;
 }
 
-/* The time of the last input in CLOCK_MONOTONIC milliseconds, the clock behind Mono's
+/* The time of the last input in CLOCK_MONOTONIC_COARSE milliseconds, the clock behind Mono's
  * Environment.TickCount: now less the X server's idle time. */
 int GetLastInputInfo(LASTINPUTINFO *info)
 {
@@ -57,7 +57,7 @@ int GetLastInputInfo(LASTINPUTINFO *info)
     saver = XScreenSaverAllocInfo();
     if (!saver) return 0;
     XScreenSaverQueryInfo(display, DefaultRootWindow(display), saver);
-    clock_gettime(CLOCK_MONOTONIC, &now);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &now);
     info->dwTime = (uint32_t)((uint64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000 - saver->idle);
     XFree(saver);
     return 1;
