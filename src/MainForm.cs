@@ -583,7 +583,7 @@ internal sealed class MainForm : Form {
     // After resume, work and away periods start over. A meeting or break continues, and Due shows
     // its reminder again.
     if(engine.Mode==Mode.Work||engine.Mode==Mode.Away){
-     engine.Restart();ClearReminder();
+     engine.Restart();lastTick=watch.Elapsed.TotalSeconds;ClearReminder();
     }
     if(engine.Mode==Mode.Due)ShowReminder();
     PaintState();LogState("power-resume");

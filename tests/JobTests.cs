@@ -203,6 +203,14 @@ namespace Rise.Tests
             Field<Button>(form, "saveButton").PerformClick();
             Advance(form, 60, 3600);
             Assert.Equal(Mode.Work, Engine(form).Mode);
+
+            // The last tick was an hour ago, before the sleep; the first tick after resume must not
+            // count that hour.
+            typeof(MainForm).GetField("lastTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, -3600.0);
+            Call(form, "PowerChanged", null, new PowerModeChangedEventArgs(PowerModes.Resume));
+            Application.DoEvents();
+            Call(form, "Tick", null, EventArgs.Empty);
+            Assert.Equal(Mode.Work, Engine(form).Mode);
         }
 
         [Fact]
