@@ -30,9 +30,10 @@ namespace Rise
         [OnDeserializing]
         private void Defaults(StreamingContext context)
         {
+            ResetAfterMeeting = true;
             WidgetEnabled = true;
             AutoDetectAway = true;
-            Language = "zh";
+            Language = L10n.DefaultLanguage;
         }
 
         private static string DirectoryPath { get { return AppIdentity.DataFolder; } }

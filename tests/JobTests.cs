@@ -248,7 +248,9 @@ namespace Rise.Tests
         {
             Directory.CreateDirectory(AppIdentity.DataFolder);
             File.WriteAllText(Data("settings.json"), "{\"WorkMinutes\":40,\"BreakMinutes\":5,\"IdleMinutes\":5,\"Language\":\"en\"}");
-            Assert.Equal("40:00", Text(Start(), "countdown"));
+            MainForm started = Start();
+            Assert.Equal("40:00", Text(started, "countdown"));
+            Assert.True(Field<CheckBox>(started, "reset").Checked);
             File.WriteAllText(Data("settings.json"), "{\"WorkMinutes\":400,\"BreakMinutes\":5,\"IdleMinutes\":5}");
             var form = new MainForm(false, Manager());
             Assert.StartsWith("Could not load settings. Defaults are in use.", Settings.LoadWarning);

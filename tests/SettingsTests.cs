@@ -40,7 +40,7 @@ namespace Rise.Tests
             Directory.CreateDirectory(AppIdentity.DataFolder);
             File.WriteAllText(Data("settings.json"), "{\"WorkMinutes\":10,\"BreakMinutes\":2,\"IdleMinutes\":3}");
             Settings partial = Settings.Load();
-            Assert.Equal(new object[] { 10, true, true, "zh" }, new object[] { partial.WorkMinutes, partial.WidgetEnabled, partial.AutoDetectAway, partial.Language });
+            Assert.Equal(new object[] { 10, true, true, L10n.DefaultLanguage }, new object[] { partial.WorkMinutes, partial.WidgetEnabled, partial.AutoDetectAway, partial.Language });
             File.WriteAllText(Data("settings.json"), "not json");
             Assert.Equal(25, Settings.Load().WorkMinutes);
             Assert.StartsWith(L10n.T("loadError"), Settings.LoadWarning);
