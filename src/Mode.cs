@@ -1,9 +1,3 @@
-using System.Windows.Forms;
-using System.Media;
-using System.Security.Cryptography;
-using System.Runtime.Serialization.Json;
-using System.Security.Principal;
-
 namespace Rise
 {
     /// <summary>

@@ -1,7 +1,4 @@
 using System;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace Rise
 {
