@@ -70,7 +70,6 @@ internal sealed class MainForm : Form {
  bool locked,quitting,background;
  bool previewingReminder;
  bool ready;
- readonly Color green=Color.FromArgb(28,105,84);
  Label state,countdown,description,saveStatus;
  MinuteInput work,rest,idle;
  CheckBox reset,sound,startup,widgetEnabled,autoAway;

@@ -391,8 +391,8 @@ namespace Rise
     internal static class L10n
     {
         public static string Language = DefaultLanguage;
-        private static readonly System.Collections.Generic.Dictionary<string, string[]> Values =
-            new System.Collections.Generic.Dictionary<string, string[]> {
+        private static readonly Dictionary<string, string[]> Values =
+            new Dictionary<string, string[]> {
             {"app",new[]{"起身一下","Rise"}},{"window",new[]{"起身一下","Rise"}},
             {"commercialPreview",new[]{" · 商业预览版"," · Commercial preview"}},
             {"trialActivation",new[]{"试用与激活","Trial & activation"}},
@@ -472,8 +472,7 @@ namespace Rise
         }
         public static ToolStripMenuItem Item(string key, EventHandler click)
         {
-            var item = new ToolStripMenuItem(T(key), null, click) { Tag = key };
-            return item;
+            return new ToolStripMenuItem(T(key), null, click) { Tag = key };
         }
         public static void ApplyMenu(ToolStripItemCollection items)
         {
