@@ -77,7 +77,7 @@ namespace Rise {
   /// <summary>
   /// The red border lasts until the next text change resets it.
   /// </summary>
-  public string FocusInvalidValue(){Border=Color.Firebrick;Invalidate();editor.Focus();editor.SelectAll();return L10n.T(LabelKey)+": "+L10n.F("invalidDuration",new object[]{maximum});}
+  public string FocusInvalidValue(){Border=Color.Firebrick;Invalidate();editor.Focus();editor.SelectAll();return L10n.T(LabelKey)+": "+L10n.F("invalidDuration",maximum);}
   /// <summary>
   /// Reading an invalid value moves focus to the box and throws with the localized message. Setting
   /// the value raises ValueChanged through TextChanged.
@@ -97,7 +97,7 @@ namespace Rise {
  }
 
  internal sealed class FloatingTimerForm:Form{
-  readonly Label time;readonly System.Action<Point> savePosition;readonly int? savedX,savedY;
+  readonly Label time;readonly Action<Point> savePosition;readonly int? savedX,savedY;
   readonly ContextMenuStrip menu;Point dragStart,windowStart;bool dragging,moved;
   /// <summary>
   /// Showing the widget never takes focus from the active window.
@@ -112,7 +112,7 @@ namespace Rise {
    // Screen coordinates are used because the form moves under the cursor. Capture keeps events
    // coming once the cursor leaves. Only a move of more than 3 px is clamped and saved, so clicks
    // and double-clicks keep the position.
-   foreach(Control c in new Control[]{this,time}){c.MouseDown+=delegate(object sender,MouseEventArgs e){if(e.Button!=MouseButtons.Left)return;dragging=true;moved=false;dragStart=Cursor.Position;windowStart=Location;((Control)sender).Capture=true;};c.MouseMove+=delegate{if(!dragging)return;Point p=Cursor.Position;Point d=new Point(p.X-dragStart.X,Cursor.Position.Y-dragStart.Y);if(Math.Abs(d.X)+Math.Abs(d.Y)>3)moved=true;Location=new Point(windowStart.X+d.X,windowStart.Y+d.Y);};c.MouseUp+=delegate(object sender,MouseEventArgs e){if(!dragging)return;dragging=false;((Control)sender).Capture=false;if(moved){ClampToScreen();savePosition(Location);}};c.DoubleClick+=delegate{open();};}}
+   foreach(Control c in new Control[]{this,time}){c.MouseDown+=delegate(object sender,MouseEventArgs e){if(e.Button!=MouseButtons.Left)return;dragging=true;moved=false;dragStart=Cursor.Position;windowStart=Location;((Control)sender).Capture=true;};c.MouseMove+=delegate{if(!dragging)return;Point p=Cursor.Position;Point d=new Point(p.X-dragStart.X,p.Y-dragStart.Y);if(Math.Abs(d.X)+Math.Abs(d.Y)>3)moved=true;Location=new Point(windowStart.X+d.X,windowStart.Y+d.Y);};c.MouseUp+=delegate(object sender,MouseEventArgs e){if(!dragging)return;dragging=false;((Control)sender).Capture=false;if(moved){ClampToScreen();savePosition(Location);}};c.DoubleClick+=delegate{open();};}}
   public void RefreshLanguage(){Text=L10n.T("widgetWindow");L10n.ApplyMenu(menu.Items);}
   /// <summary>
   /// At 144 DPI the widget is 132×48. Without a saved spot, it goes 24 px from the right and 80 px
