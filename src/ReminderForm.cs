@@ -245,7 +245,7 @@ namespace Rise
             AddLabel("reminderTitle", new Point(24, 74), new Size(332, 38), 18, FontStyle.Bold, ReminderStyle.Ink);
             AddLabel("reminderBody", new Point(24, 117), new Size(332, 44), 9, FontStyle.Regular, ReminderStyle.Muted);
 
-            // Text is null here because RefreshLanguage fills it in with the break length.
+            // The key is null here because RefreshLanguage fills the text in with the break length.
             startButton = AddButton(null, new Rectangle(24, 176, 182, 40), true, 0, rest);
             AddButton("snooze", new Rectangle(216, 176, 140, 40), false, 1, later);
             var link = new LinkLabel
@@ -316,17 +316,17 @@ namespace Rise
             base.OnLoad(e);
         }
 
-        private void AddLabel(string text, Point position, Size size, float fontSize, FontStyle weight, Color color)
+        private void AddLabel(string key, Point position, Size size, float fontSize, FontStyle weight, Color color)
         {
             var label = new Label { Location = position, Size = size, Font = new Font(Font.FontFamily, fontSize, weight), ForeColor = color, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
-            L10n.Bind(label, text);
+            L10n.Bind(label, key);
             Controls.Add(label);
         }
 
-        private SoftButton AddButton(string text, Rectangle bounds, bool primary, int tab, Action callback)
+        private SoftButton AddButton(string key, Rectangle bounds, bool primary, int tab, Action callback)
         {
             var button = new SoftButton { Bounds = bounds, BackColor = primary ? ReminderStyle.Green : ReminderStyle.Mint, ForeColor = primary ? Color.White : ReminderStyle.Green, Font = new Font(Font.FontFamily, 9, FontStyle.Bold), TabIndex = tab };
-            if (text != null) L10n.Bind(button, text);
+            if (key != null) L10n.Bind(button, key);
             button.Click += delegate { callback(); };
             Controls.Add(button);
             return button;
