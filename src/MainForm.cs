@@ -126,7 +126,8 @@ internal sealed class MainForm : Form {
   L10n.Bind(moreSettings,"moreSettings");
   moreSettings.Click+=delegate{ShowAdvancedSettings(!moreSettings.Expanded);};
   page.Controls.Add(moreSettings);
-  advancedSettings=new Panel{Bounds=new Rectangle(24,414,432,238),
+  // The panel is 280 tall so the activation button (244 + 32 = 276) fits inside it.
+  advancedSettings=new Panel{Bounds=new Rectangle(24,414,432,280),
    BackColor=Color.White,Visible=false};
   page.Controls.Add(advancedSettings);
   AddText(advancedSettings,"language",new Rectangle(0,0,244,28),
@@ -150,8 +151,6 @@ internal sealed class MainForm : Form {
   idleExplanation=AddText(advancedSettings,null,new Rectangle(0,194,432,44),
    8F,ReminderStyle.Muted);
   idle.ValueChanged+=delegate{RefreshIdleExplanation();};
-  // The panel is widened from 238 to 280 so the activation button (244 + 32 = 276) fits inside it.
-  advancedSettings.Height=280;
   activationEntry=AddAction(advancedSettings,"trialActivation",
    new Rectangle(0,244,432,32),OpenPurchase,false);
   activationEntry.UseMnemonic=false;
@@ -200,9 +199,8 @@ internal sealed class MainForm : Form {
   // Collapsing shortens the page, so the scroll offset is reset to avoid a blank band.
   if(!expanded)scroll.AutoScrollPosition=Point.Empty;
   // Collapsed, Save sits at 414 and the page is 496 tall, the same as BuildUI's layout. Expanded,
-  // the panel ends at 414 + 280 = 694, and 664 + 42 = 706 puts Save 12 px below it.
-  int baseHeight=expanded?664:414;
-  if(expanded)baseHeight+=42;
+  // the panel ends at 414 + 280 = 694, and 706 puts Save 12 px below it.
+  int baseHeight=expanded?706:414;
   page.Size=new Size((int)Math.Round(PageWidth*viewScale),
    (int)Math.Round((baseHeight+82)*viewScale));
   saveButton.Top=(int)Math.Round(baseHeight*viewScale);
